@@ -28,8 +28,15 @@ namespace RENNERIO.Dump
         // How many files are still waiting to go up.
         public int Pending
         {
-            // Counts pairs with queued files, not the files themselves.
-            get { lock (gate) return dirty.Count; }
+            get
+            {
+                lock (gate)
+                {
+                    var n = 0;
+                    foreach (var set in dirty.Values) n += set.Count;
+                    return n;
+                }
+            }
         }
 
         public bool Paused
@@ -189,11 +196,11 @@ namespace RENNERIO.Dump
         // The path below the folder, with forward slashes. Null if it is not below it.
         static string Rel(Pair p, string fullPath)
         {
-            var stem = p.Local.TrimEnd('\\') + "\\";
-            // The trailing backslash on the stem stops "C:\Work2\a" matching a folder set to
+            var stem = p.Local.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            // The trailing separator on the stem stops "C:\Work2\a" matching a folder set to
             // "C:\Work".
             if (!fullPath.StartsWith(stem, StringComparison.OrdinalIgnoreCase)) return null;
-            return fullPath.Substring(stem.Length).Replace('\\', '/');
+            return fullPath.Substring(stem.Length).Replace(Path.DirectorySeparatorChar, '/');
         }
 
         // Office lock files, temporary downloads, hidden and system files never go up or come down.
@@ -506,7 +513,7 @@ namespace RENNERIO.Dump
         // One file, up now, if it should be in the cloud and is not the same already.
         void SyncOne(Api api, Pair p, string rel)
         {
-            var full = Path.Combine(p.Local, rel.Replace('/', '\\'));
+            var full = Path.Combine(p.Local, rel.Replace('/', Path.DirectorySeparatorChar));
             var known = State.For(p);
             if (!File.Exists(full))
             {
@@ -824,8 +831,8 @@ namespace RENNERIO.Dump
         {
             try
             {
-                var full = Path.GetFullPath(Path.Combine(root, rel.Replace('/', '\\')));
-                var stem = Path.GetFullPath(root).TrimEnd('\\') + "\\";
+                var full = Path.GetFullPath(Path.Combine(root, rel.Replace('/', Path.DirectorySeparatorChar)));
+                var stem = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 // Paths that climb out of root, such as "../x" from a cloud name, give null and
                 // are not written.
                 return full.StartsWith(stem, StringComparison.OrdinalIgnoreCase) ? full : null;

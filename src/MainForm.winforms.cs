@@ -24,9 +24,11 @@ namespace RENNERIO.Dump
         Button btSign;
         ListView lv;
         Button btAdd, btEdit, btRemove, btSync, btPause, btOpen;
+        ToolStripMenuItem trayPause;
         CheckBox cbStart;
         TextBox tbLog;
         bool reallyClose;
+        bool loaded;
 
         // image sizes, scaled
         internal static readonly int IconPx = (int)Math.Round(18f * K);
@@ -38,6 +40,9 @@ namespace RENNERIO.Dump
             Font = new System.Drawing.Font("Segoe UI", 9f * K);
             ClientSize = new System.Drawing.Size(760, 660);
             StartPosition = FormStartPosition.CenterScreen;
+            // Set before the window exists: under Mono, changing it while the window is being
+            // made (in Load, or the first Resize) hangs.
+            ShowInTaskbar = !startInTray;
             BackColor = Icons.Paper;
             // Created separately from the icons table, so the form starts with its own idle icon
             // until the first status event replaces it.
@@ -62,6 +67,10 @@ namespace RENNERIO.Dump
 
             Load += (s, a) =>
             {
+                // Mono raises Load again whenever the window is made anew (as a ShowInTaskbar
+                // change does); the log, the engine and the listener start once.
+                if (loaded) return;
+                loaded = true;
                 LoadLog();
                 FillAccount();
                 FillPairs();
@@ -270,8 +279,8 @@ namespace RENNERIO.Dump
             btPause.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
             btPause.Click += (s, a) =>
             {
-                // The button and the tray menu each flip the same engine flag; ShowPause keeps the
-                // button text in step, but the tray item only updates when it is clicked itself.
+                // The button and the tray menu each flip the same engine flag; ShowPause keeps
+                // both in step.
                 engine.Paused = !engine.Paused;
                 ShowPause();
             };
@@ -298,6 +307,8 @@ namespace RENNERIO.Dump
             // Img replaces the button image each time, so the old padded image is not reused
             // between Pause and Resume.
             Img(btPause, engine.Paused ? Icons.Play(IconPx) : Icons.Pause(IconPx));
+            trayPause.Text = btPause.Text;
+            trayPause.Image = engine.Paused ? Icons.Play(20) : Icons.Pause(20);
         }
 
         // tray ----------------------------------------------------------
@@ -310,15 +321,13 @@ namespace RENNERIO.Dump
             ContextMenuStrip menu = new ContextMenuStrip();
             menu.Items.Add("Open RENNERIO Dump", Icons.Logo(20), (s, a) => ShowWindow());
             menu.Items.Add("Sync now", Icons.Sync(20), (s, a) => engine.SyncNow());
-            ToolStripMenuItem pause = new ToolStripMenuItem("Pause", Icons.Pause(20));
-            pause.Click += (s, a) =>
+            trayPause = new ToolStripMenuItem("Pause", Icons.Pause(20));
+            trayPause.Click += (s, a) =>
             {
                 engine.Paused = !engine.Paused;
-                pause.Text = engine.Paused ? "Resume" : "Pause";
-                pause.Image = engine.Paused ? Icons.Play(20) : Icons.Pause(20);
                 ShowPause();
             };
-            menu.Items.Add(pause);
+            menu.Items.Add(trayPause);
             menu.Items.Add("Open the cloud in the browser", Icons.Link(20), (s, a) => { try { Process.Start(engine.Settings.Server); } catch (Exception) { } });
             menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add("Quit", Icons.Cross(20), (s, a) => { reallyClose = true; Close(); });
