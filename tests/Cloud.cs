@@ -25,7 +25,8 @@ namespace RENNERIO.Dump.Tests
 
         public Cloud()
         {
-            Dir = Temp();
+            Dir = Path.Combine(Path.GetTempPath(), "rdump-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Dir);
             Environment.SetEnvironmentVariable("RENNERIO_DUMP_DIR", Path.Combine(Dir, "app"));
             string root = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(root, "stubs", "cloud.py"))) root = Path.GetDirectoryName(root);
@@ -40,13 +41,6 @@ namespace RENNERIO.Dump.Tests
         }
 
         public static string Exe { get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RENNERIO.Dump.exe"); } }
-
-        public static string Temp()
-        {
-            string d = Path.Combine(Path.GetTempPath(), "rdump-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(d);
-            return d;
-        }
 
         /// <summary>A new folder under this test's temporary folder, with the given files in it.</summary>
         public string Folder(string name, params string[] files)

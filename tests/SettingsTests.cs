@@ -26,8 +26,6 @@ namespace RENNERIO.Dump.Tests
                 s.Save();
                 Settings back = Settings.Load();
                 Assert.Equal(Json.Write(s), Json.Write(back));
-                Assert.Equal(2, back.Pairs.Count);
-                Assert.Equal(Json.Write(s.Pairs), Json.Write(back.Pairs));
 
                 State st = new State();
                 Entry e = new Entry();
