@@ -97,8 +97,9 @@ namespace RENNERIO.Dump
                 if (!reallyClose && a.CloseReason == CloseReason.UserClosing)
                 {
                     a.Cancel = true;
-                    Hide();
+                    // ShowInTaskbar first: under Mono, changing it makes the window anew, shown.
                     ShowInTaskbar = false;
+                    Hide();
                     tray.ShowBalloonTip(2000, "RENNERIO Dump", "Still running here. Right-click the icon to quit.", ToolTipIcon.Info);
                 }
             };

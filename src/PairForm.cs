@@ -213,9 +213,9 @@ namespace RENNERIO.Dump
             if (!cbWhole.Checked && (cloud == "" || cloud.IndexOfAny(System.IO.Path.GetInvalidFileNameChars()) >= 0))
             { MessageBox.Show("Give a cloud folder name, e.g. Field.", "RENNERIO Dump"); return; }
             Result = new Pair();
-            // Stores the full path without a trailing backslash so Pair.Key matches for the same
+            // Stores the full path without a trailing separator so Pair.Key matches for the same
             // folder typed in different ways.
-            Result.Local = System.IO.Path.GetFullPath(tbLocal.Text.Trim()).TrimEnd('\\');
+            Result.Local = System.IO.Path.GetFullPath(tbLocal.Text.Trim()).TrimEnd(System.IO.Path.DirectorySeparatorChar);
             Result.Project = p.Id;
             // The all-projects pair keeps an empty name; ProjectLabel supplies its text.
             Result.ProjectName = p.Id == 0 ? "" : p.Name;

@@ -28,7 +28,7 @@ namespace RENNERIO.Dump
         /// State is indexed by this key, lower-cased and trimmed; changing its format orphans saved
         /// state for every pair.
         /// </summary>
-        public string Key { get { return Local.ToLowerInvariant().TrimEnd('\\') + "|" + Project + "|" + CloudFolder.ToLowerInvariant().Trim('/'); } }
+        public string Key { get { return Local.ToLowerInvariant().TrimEnd(Path.DirectorySeparatorChar) + "|" + Project + "|" + CloudFolder.ToLowerInvariant().Trim('/'); } }
         public override string ToString() { return Local + "  ->  " + ProjectLabel + " / " + FolderLabel; }
 
     }

@@ -1,5 +1,8 @@
+using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -15,6 +18,35 @@ namespace RENNERIO.Dump.Tests
             f.Show();
             Application.DoEvents();
             return f;
+        }
+
+        // Xlib's XWindowAttributes; pointers and longs as IntPtr.
+        struct XWindowAttributes
+        {
+            public int x, y, width, height, border_width, depth;
+            public IntPtr visual, root;
+            public int c_class, bit_gravity, win_gravity, backing_store;
+            public IntPtr backing_planes, backing_pixel;
+            public int save_under;
+            public IntPtr colormap;
+            public int map_installed, map_state;
+            public IntPtr all_event_masks, your_event_mask, do_not_propagate_mask;
+            public int override_redirect;
+            public IntPtr screen;
+        }
+
+        [DllImport("libX11.so.6")]
+        static extern int XGetWindowAttributes(IntPtr display, IntPtr window, out XWindowAttributes attributes);
+
+        /// <summary>Asks the X server, on Mono's own connection, whether the form's window is on screen.</summary>
+        static bool OnScreen(Form f)
+        {
+            Application.DoEvents();
+            IntPtr display = (IntPtr)typeof(Form).Assembly.GetType("System.Windows.Forms.XplatUIX11")
+                .GetField("DisplayHandle", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            XWindowAttributes a;
+            Assert.NotEqual(0, XGetWindowAttributes(display, f.Handle, out a));
+            return a.map_state == 2; // IsViewable
         }
 
         [Fact]
@@ -53,8 +85,10 @@ namespace RENNERIO.Dump.Tests
                 menu[0].PerformClick();
                 Assert.True(f.Visible);
                 Assert.True(f.ShowInTaskbar);
+                Assert.True(OnScreen(f));
                 f.Close();
                 Assert.False(f.Visible);
+                Assert.False(OnScreen(f));
                 Assert.False(f.IsDisposed);
                 menu.Cast<ToolStripItem>().Single(i => i.Text == "Quit").PerformClick();
                 Assert.True(f.IsDisposed);
@@ -96,7 +130,7 @@ namespace RENNERIO.Dump.Tests
                     ComboBox folders = Cloud.Field<ComboBox>(f, "cbFolder");
                     Assert.Equal(new[] { "Field", "Office", "Deliverables", "Drone" }, folders.Items.Cast<string>());
 
-                    Cloud.Field<TextBox>(f, "tbLocal").Text = local;
+                    Cloud.Field<TextBox>(f, "tbLocal").Text = local + Path.DirectorySeparatorChar;
                     folders.Text = "Office";
                     Cloud.Field<Button>(f, "btOk").PerformClick();
                     Assert.Equal(DialogResult.OK, f.DialogResult);
