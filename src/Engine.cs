@@ -465,6 +465,9 @@ namespace RENNERIO.Dump
                 try
                 {
                     SyncOne(api, pair, rel);
+                    // A file still changing was put back; like a busy one, it waits for the next
+                    // quiet pass, so pulls and rescans are not held up.
+                    lock (gate) if (dirty.ContainsKey(key) && dirty[key].Contains(rel)) break;
                 }
                 catch (OfflineException)
                 {

@@ -306,10 +306,10 @@ namespace RENNERIO.Dump
         {
             btPause.Text = engine.Paused ? "Resume" : "Pause";
             // Img replaces the button image each time, so the old padded image is not reused
-            // between Pause and Resume.
-            Img(btPause, engine.Paused ? Icons.Play(IconPx) : Icons.Pause(IconPx));
+            // between Pause and Resume; the replaced images are disposed.
+            using (btPause.Image) Img(btPause, engine.Paused ? Icons.Play(IconPx) : Icons.Pause(IconPx));
             trayPause.Text = btPause.Text;
-            trayPause.Image = engine.Paused ? Icons.Play(20) : Icons.Pause(20);
+            using (trayPause.Image) trayPause.Image = engine.Paused ? Icons.Play(20) : Icons.Pause(20);
         }
 
         // tray ----------------------------------------------------------

@@ -268,7 +268,9 @@ namespace RENNERIO.Dump
                                             HttpCompletionOption.ResponseHeadersRead);
             // Path.GetDirectoryName returns null for a root path, and CreateDirectory throws on
             // null, so localFile must include a directory.
-            Directory.CreateDirectory(Path.GetDirectoryName(localFile));
+            // A folder that cannot be made releases the response and its open connection.
+            try { Directory.CreateDirectory(Path.GetDirectoryName(localFile)); }
+            catch (Exception) { resp.Dispose(); throw; }
             // Writes to a ".part" file first so an interrupted copy never leaves a truncated file
             // under the real name; the old file is removed only after the copy completes.
             string tmp = localFile + ".part";

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace RENNERIO.Dump.Tests
@@ -90,6 +91,44 @@ namespace RENNERIO.Dump.Tests
                 File.WriteAllText(mine, "changed here");
                 Cloud.Run("--once");
                 Assert.Equal("changed here", File.ReadAllText(mine));
+            }
+        }
+
+        [Fact]
+        public void A_file_still_being_written_does_not_hold_up_the_cloud_files()
+        {
+            using (Cloud c = new Cloud())
+            {
+                string local = c.Folder("export");
+                Settings s = c.SignedIn(Cloud.Pair(local, 12, "Field", true));
+                Engine e = new Engine(s, State.Load());
+                bool writing = true;
+                Thread writer = new Thread(() =>
+                {
+                    while (writing)
+                    {
+                        File.AppendAllText(Path.Combine(local, "growing.log"), "one more line\n");
+                        Thread.Sleep(200);
+                    }
+                });
+                e.Start(false);
+                try
+                {
+                    Cloud.Until(() => e.StatusText == "up to date");
+                    File.WriteAllText(Path.Combine(local, "growing.log"), "first line\n");
+                    Cloud.Until(() => e.StatusText.StartsWith("uploading"));
+                    writer.Start();
+                    string other = c.Folder("other", "theirs.txt");
+                    new Api(c.Url, s.ApiKey).Upload(12, "Field/theirs.txt", Path.Combine(other, "theirs.txt"), "", "");
+                    e.SyncNow();
+                    Cloud.Until(() => File.Exists(Path.Combine(local, "theirs.txt")));
+                }
+                finally
+                {
+                    writing = false;
+                    if (writer.IsAlive) writer.Join();
+                    e.Stop();
+                }
             }
         }
 
