@@ -52,7 +52,7 @@ namespace RENNERIO.Dump
         private static HttpClient MakeHttp()
         {
             System.Net.ServicePointManager.SecurityProtocol =
-                SecurityProtocolType.Tls12 | (SecurityProtocolType)12288;
+                SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
             HttpClient c = new HttpClient();
             // Long timeout so large uploads and downloads on the shared client are not cut off.
             c.Timeout = TimeSpan.FromHours(2);

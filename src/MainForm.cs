@@ -131,8 +131,7 @@ namespace RENNERIO.Dump
             // The caller's bitmap is disposed here, so pass a fresh bitmap that is not used
             // anywhere else.
             icon.Dispose();
-            icon = padded;
-            b.Image = icon;
+            b.Image = padded;
             b.ImageAlign = ContentAlignment.MiddleLeft;
             b.TextImageRelation = TextImageRelation.ImageBeforeText;
             b.TextAlign = ContentAlignment.MiddleLeft;

@@ -92,7 +92,7 @@ namespace RENNERIO.Dump
             AcceptButton = btOk; CancelButton = bCancel;
             // Scales every control by 1.2 after layout, e.g. the 560x318 client area becomes
             // 672x382.
-            Scale(new SizeF(1.2f, 1.2f));
+            Scale(new SizeF(MainForm.K, MainForm.K));
 
             if (edit != null)
             {
